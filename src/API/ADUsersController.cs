@@ -1,0 +1,588 @@
+using System;
+using System.DirectoryServices.AccountManagement;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Web.Http;
+using Microsoft.Win32;
+using System.Security.Cryptography;
+
+namespace SyvoRio.API
+{
+    [RoutePrefix("api/{param1}")]
+    public class ADUsersController : ApiController
+    {
+
+        public static string BytesToString(byte[] bytes)
+        {
+            string result = "";
+            foreach (byte b in bytes) result += b.ToString("x2");
+            return result;
+        }
+
+        private static bool KeyMatches(string param1)
+        {
+            string key = Properties.Settings.Default.directoryKey;
+            if (string.IsNullOrEmpty(key) || param1 == null)
+            {
+                return false;
+            }
+            byte[] given = System.Text.Encoding.UTF8.GetBytes(param1);
+            byte[] expected = System.Text.Encoding.UTF8.GetBytes(key);
+            int diff = given.Length ^ expected.Length;
+            for (int i = 0; i < given.Length; i++)
+            {
+                diff |= given[i] ^ expected[i % expected.Length];
+            }
+            return diff == 0;
+        }
+
+        [Route("activeusers")]
+        public string GetActiveUsers(string param1)
+        {
+            if (KeyMatches(param1))
+            {
+                string returnUsersList;
+                string dr = "";
+                RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+                string psh = adminkey2.GetValue("uhash") as string;
+
+
+                try
+                {
+                    string strPath;
+                    strPath = Path.GetTempPath();
+                    strPath = strPath.Replace("\\", "/");
+
+                    string filepath = strPath + "ObvelorSSO/output.txt";
+
+
+                    using (var sha256 = SHA256.Create())
+                    {
+                        using (var stream = File.OpenRead(filepath))
+                        {
+                            dr = BytesToString(sha256.ComputeHash(stream));
+                        }
+                    }
+
+                    if (dr.ToUpper() == psh)
+                    {
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                    }
+                    else
+                    {
+                        returnUsersList = "Hatali Dosya";
+                    }
+
+                    return returnUsersList;
+                }
+                catch
+                {
+                    return "Hata";
+                }
+            }
+            else
+            {
+                return "Hatali Parametre";
+            }
+
+        }
+
+
+        [Route("allusers")]
+        public string GetAllUsers(string param1)
+        {
+            if (KeyMatches(param1))
+            {
+                string returnUsersList;
+                string dr = "";
+                RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+                string psh = adminkey2.GetValue("auhash") as string;
+
+                try
+                {
+                    string strPath;
+                    strPath = Path.GetTempPath();
+                    strPath = strPath.Replace("\\", "/");
+
+                    string filepath = strPath + "ObvelorSSO/allusers.txt";
+
+                    using (var sha256 = SHA256.Create())
+                    {
+                        using (var stream = File.OpenRead(filepath))
+                        {
+                            dr = BytesToString(sha256.ComputeHash(stream));
+                        }
+                    }
+
+                    if (dr.ToUpper() == psh)
+                    {
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                    }
+                    else
+                    {
+                        returnUsersList = "Hatali Dosya";
+                    }
+
+                    return returnUsersList;
+                }
+                catch
+                {
+                    return "Hata";
+                }
+            }
+            else
+            {
+                return "Hatali Parametre";
+            }
+
+        }
+
+
+        [Route("allgroups")]
+        public string GetAllGroups(string param1)
+        {
+            if (KeyMatches(param1))
+            {
+                string returnUsersList;
+                string dr = "";
+                RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+                string psh = adminkey2.GetValue("aghash") as string;
+
+                try
+                {
+                    string strPath;
+                    strPath = Path.GetTempPath();
+                    strPath = strPath.Replace("\\", "/");
+
+                    string filepath = strPath + "ObvelorSSO/allgroups.txt";
+
+                    using (var sha256 = SHA256.Create())
+                    {
+                        using (var stream = File.OpenRead(filepath))
+                        {
+                            dr = BytesToString(sha256.ComputeHash(stream));
+                        }
+                    }
+
+                    if (dr.ToUpper() == psh)
+                    {
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                    }
+                    else
+                    {
+                        returnUsersList = "Hatali Dosya";
+                    }
+
+                    return returnUsersList;
+                }
+                catch
+                {
+                    return "Hata";
+                }
+            }
+            else
+            {
+                return "Hatali Parametre";
+            }
+        }
+
+
+        [Route("groups")]
+        public string GetGroups(string param1)
+        {
+            if (KeyMatches(param1))
+            {
+                string returnUsersList;
+                string dr = "";
+                RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+                string psh = adminkey2.GetValue("ghash") as string;
+
+
+                try
+                {
+                    string strPath;
+                    strPath = Path.GetTempPath();
+                    strPath = strPath.Replace("\\", "/");
+
+                    string filepath = strPath + "ObvelorSSO/output_groups.txt";
+
+                    using (var sha256 = SHA256.Create())
+                    {
+                        using (var stream = File.OpenRead(filepath))
+                        {
+                            dr = BytesToString(sha256.ComputeHash(stream));
+                        }
+                    }
+
+                    if (dr.ToUpper() == psh)
+                    {
+
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                    }
+                    else
+                    {
+                        returnUsersList = "Hatali Dosya";
+                    }
+
+                    return returnUsersList;
+                }
+                catch
+                {
+                    return "Hata";
+                }
+            }
+            else
+            {
+                return "Hatali Parametre";
+            }
+
+        }
+
+
+        [Route("groupmembers")]
+        public string GetGroupMembers(string param1)
+        {
+            if (KeyMatches(param1))
+            {
+                string returnUsersList;
+                string dr = "";
+                RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+                string psh = adminkey2.GetValue("gmhash") as string;
+
+                try
+                {
+                    string strPath;
+                    strPath = Path.GetTempPath();
+                    strPath = strPath.Replace("\\", "/");
+
+                    string filepath = strPath + "ObvelorSSO/group_members.txt";
+
+                    using (var sha256 = SHA256.Create())
+                    {
+                        using (var stream = File.OpenRead(filepath))
+                        {
+                            dr = BytesToString(sha256.ComputeHash(stream));
+                        }
+                    }
+
+                    if (dr.ToUpper() == psh)
+                    {
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                    }
+                    else
+                    {
+                        returnUsersList = "Hata";
+                    }
+
+                    return returnUsersList;
+                }
+                catch
+                {
+                    return "Hata";
+                }
+            }
+            else
+            {
+                return "Hatali Parametre";
+            }
+
+        }
+
+
+        [Route("update/{param2}")]
+        public string GetUpdate(string param1, string param2)
+        {
+            if (KeyMatches(param1))
+            {
+
+                string returnUsersList;
+
+                if (param2 == "allusers")
+                {
+                    try
+                    {
+                        string strPath;
+                        strPath = Path.GetTempPath();
+                        strPath = strPath.Replace("\\", "/");
+
+                        string filepath = strPath + "ObvelorSSO/allusers_up.txt";
+
+
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                        returnUsersList = returnUsersList.Trim();
+
+                        if (returnUsersList == "1")
+                        {
+                            string filepath1 = strPath + "ObvelorSSO/allusers.txt";
+                            FileStream fs11 = new FileStream(filepath1, FileMode.Open);
+                            StreamReader sr11 = new StreamReader(fs11, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                            returnUsersList = sr11.ReadToEnd();
+                            fs11.Close();
+                        }
+                        else
+                        {
+                            returnUsersList = "NOCHANGE";
+                        }
+
+                        return returnUsersList;
+                    }
+                    catch
+                    {
+                        return "hata";
+                    }
+                }
+                else if (param2 == "allgroups")
+                {
+                    try
+                    {
+                        string strPath;
+                        strPath = Path.GetTempPath();
+                        strPath = strPath.Replace("\\", "/");
+
+                        string filepath = strPath + "ObvelorSSO/allgroups_up.txt";
+
+
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                        returnUsersList = returnUsersList.Trim();
+
+                        if (returnUsersList == "1")
+                        {
+                            string filepath1 = strPath + "ObvelorSSO/allgroups.txt";
+                            FileStream fs11 = new FileStream(filepath1, FileMode.Open);
+                            StreamReader sr11 = new StreamReader(fs11, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                            returnUsersList = sr11.ReadToEnd();
+                            fs11.Close();
+                        }
+                        else
+                        {
+                            returnUsersList = "NOCHANGE";
+                        }
+
+                        return returnUsersList;
+                    }
+                    catch
+                    {
+                        return "hata";
+                    }
+                }
+                else if (param2 == "groupmembers")
+                {
+                    try
+                    {
+                        string strPath;
+                        strPath = Path.GetTempPath();
+                        strPath = strPath.Replace("\\", "/");
+
+                        string filepath = strPath + "ObvelorSSO/group_members_up.txt";
+
+
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                        returnUsersList = returnUsersList.Trim();
+
+                        if (returnUsersList == "1")
+                        {
+                            string filepath1 = strPath + "ObvelorSSO/group_members.txt";
+                            FileStream fs11 = new FileStream(filepath1, FileMode.Open);
+                            StreamReader sr11 = new StreamReader(fs11, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                            returnUsersList = sr11.ReadToEnd();
+                            fs11.Close();
+                        }
+                        else
+                        {
+                            returnUsersList = "NOCHANGE";
+                        }
+
+                        return returnUsersList;
+                    }
+                    catch
+                    {
+                        return "hata";
+                    }
+                }
+                else if (param2 == "activeusers")
+                {
+                    try
+                    {
+                        string strPath;
+                        strPath = Path.GetTempPath();
+                        strPath = strPath.Replace("\\", "/");
+
+                        string filepath = strPath + "ObvelorSSO/output_up.txt";
+
+
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                        returnUsersList = returnUsersList.Trim();
+
+                        if (returnUsersList == "1")
+                        {
+                            string filepath1 = strPath + "ObvelorSSO/output.txt";
+                            FileStream fs11 = new FileStream(filepath1, FileMode.Open);
+                            StreamReader sr11 = new StreamReader(fs11, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                            returnUsersList = sr11.ReadToEnd();
+                            fs11.Close();
+                        }
+                        else
+                        {
+                            returnUsersList = "NOCHANGE";
+                        }
+
+                        return returnUsersList;
+                    }
+                    catch
+                    {
+                        return "hata";
+                    }
+                }
+                else if (param2 == "groups")
+                {
+                    try
+                    {
+                        string strPath;
+                        strPath = Path.GetTempPath();
+                        strPath = strPath.Replace("\\", "/");
+
+                        string filepath = strPath + "ObvelorSSO/output_groups_up.txt";
+
+
+                        FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                        StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                        returnUsersList = sr1.ReadToEnd();
+                        fs1.Close();
+                        returnUsersList = returnUsersList.Trim();
+
+                        if (returnUsersList == "1")
+                        {
+                            string filepath1 = strPath + "ObvelorSSO/output_groups.txt";
+                            FileStream fs11 = new FileStream(filepath1, FileMode.Open);
+                            StreamReader sr11 = new StreamReader(fs11, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                            returnUsersList = sr11.ReadToEnd();
+                            fs11.Close();
+                        }
+                        else
+                        {
+                            returnUsersList = "NOCHANGE";
+                        }
+                        return returnUsersList;
+                    }
+                    catch
+                    {
+                        return "hata";
+                    }
+                }
+                else
+                {
+                    return "Hatali Parametre";
+                }
+
+
+            }
+            else
+            {
+                return "Hatali Parametre";
+            }
+
+        }
+
+
+        [HttpPost]
+        [Route("control")]
+        public HttpResponseMessage GetControl(string param1, [FromBody]SteamData data)
+        {
+            if (KeyMatches(param1))
+            {
+                if ((data.User != "") && (data.Pass != "") && (data.Domain != ""))
+                {
+                    Boolean bx1 = false;
+
+                    try
+                    {
+                        using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, data.Domain))
+                        {
+                            bx1 = principalContext.ValidateCredentials(data.User, data.Pass);
+                        }
+                    }
+                    catch
+                    {
+
+                    }
+
+
+                    string request_data = Request.Content.ReadAsStringAsync().Result;
+                    string bxcheck = bx1.ToString() ?? "";
+
+
+                    return new HttpResponseMessage(HttpStatusCode.OK)
+                    {
+                        Content = new StringContent(bxcheck)
+                    };
+                }
+                else
+                {
+                    string request_data = Request.Content.ReadAsStringAsync().Result;
+                    string bxcheck = "Hatali Parametre";
+
+
+                    return new HttpResponseMessage(HttpStatusCode.OK)
+                    {
+                        Content = new StringContent(bxcheck)
+                    };
+                }
+            }
+            else
+            {
+                string request_data = Request.Content.ReadAsStringAsync().Result;
+                string bxcheck = "Hatali Parametre";
+
+
+                return new HttpResponseMessage(HttpStatusCode.OK)
+                {
+                    Content = new StringContent(bxcheck)
+                };
+            }
+
+        }
+
+        public class SteamData
+        {
+            public string User { get; set; }
+            public string Pass { get; set; }
+            public string Domain { get; set; }
+        }
+
+    }
+
+
+}

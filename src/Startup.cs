@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Web.Http;
+using System.Net.Http.Headers;
+using Owin;
+using SyvoRio.API;
+using Microsoft.Win32;
+using System.Security.Cryptography;
+
+namespace SyvoRio
+{
+    class Startup
+    {
+
+        public static string BytesToString(byte[] bytes)
+        {
+            string result = "";
+            foreach (byte b in bytes) result += b.ToString("x2");
+            return result;
+        }
+        public void Configuration(IAppBuilder appBuilder)
+        {
+
+
+            string dr = "";
+            string keyfile = "";
+            RegistryKey adminkey1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            adminkey1 = adminkey1.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+            string ch = adminkey1.GetValue("khash") as string;
+
+            
+            RegistryKey adminkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            adminkey = adminkey.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
+            string shellvalue = adminkey.GetValue("INsdir") as string;
+            shellvalue = shellvalue.Replace("\\", "/");
+            string filepath = shellvalue + "parameter/key.txt";
+            
+                
+            using (var sha256 = SHA256.Create())
+            {
+                using (var stream = File.OpenRead(filepath))
+                {
+                    foreach (byte b in sha256.ComputeHash(stream)) dr += b.ToString("x2");
+                }
+            }
+
+            if (dr == ch)
+            {
+                FileStream fs1 = new FileStream(filepath, FileMode.Open);
+                StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
+                keyfile = sr1.ReadToEnd();
+                fs1.Close();
+                keyfile = keyfile.Trim();
+                
+                Properties.Settings.Default.directoryKey = keyfile;
+                Properties.Settings.Default.Save();
+                
+            }
+
+            var httpConfiguration = new HttpConfiguration();
+            httpConfiguration.MapHttpAttributeRoutes();         
+
+            httpConfiguration.Routes.MapHttpRoute(
+                name: "DefaultApi",
+                routeTemplate: "api/{param1}/{controller}",
+                defaults: new
+                {
+                    keyfile,
+                    param1 = RouteParameter.Optional
+                }
+                );
+
+            appBuilder.UseWebApi(httpConfiguration);
+        }
+    }
+
+}
