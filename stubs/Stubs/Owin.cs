@@ -69,7 +69,7 @@ namespace Microsoft.Owin.Hosting
                     {
                         return;
                     }
-                    Task served = Serve(context);
+                    _ = Serve(context);
                 }
             }
 

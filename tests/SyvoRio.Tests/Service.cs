@@ -17,7 +17,6 @@ namespace SyvoRio.Tests
     sealed class Service : IDisposable
     {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
-        public static readonly string[] Flags = { "allusers", "output", "allgroups", "output_groups", "group_members" };
         public const string Key = "gizli-anahtar";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "syvorio-" + Guid.NewGuid().ToString("N"));
         public readonly string Dir, Temp, Domain;
@@ -54,13 +53,14 @@ namespace SyvoRio.Tests
         // Returns once the service has started and the scripts that its start launched have written their flags.
         public void Start()
         {
-            foreach (string flag in Flags)
+            string[] flags = ServiceTests.Lists.Values.Select(list => Temp + list[0] + "_up.txt").ToArray();
+            foreach (string flag in flags)
             {
-                File.Delete(Temp + flag + "_up.txt");
+                File.Delete(flag);
             }
             Run("mono-service", "-l:" + Root + "/service.lock " + Bin + "SyvoRio.exe");
             WaitFor(() => Log().Contains("Service Started successfully")
-                && Flags.All(flag => File.Exists(Temp + flag + "_up.txt") && File.ReadAllText(Temp + flag + "_up.txt") != ""));
+                && flags.All(flag => File.Exists(flag) && File.ReadAllText(flag) != ""));
         }
 
         public void Stop()

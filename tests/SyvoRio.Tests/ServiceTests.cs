@@ -10,7 +10,7 @@ namespace SyvoRio.Tests
         static readonly Encoding Turkish = Encoding.GetEncoding("iso-8859-9");
 
         // endpoint, the file that its script writes, that file's list for stubs/example.local.txt, and the script
-        static readonly Dictionary<string, string[]> Lists = new Dictionary<string, string[]>
+        internal static readonly Dictionary<string, string[]> Lists = new Dictionary<string, string[]>
         {
             { "allusers", new[] { "allusers", "ahmet\r\nayşegül\r\nmehmet\r\n", "all_users" } },
             { "activeusers", new[] { "output", "ahmet\r\nayşegül\r\n", "active_users" } },
