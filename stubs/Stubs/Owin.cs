@@ -3,7 +3,9 @@
 // calls its Configuration(IAppBuilder) as the OWIN host does by convention, and serves the HttpConfiguration
 // handed to UseWebApi at url through System.Net.HttpListener and Web API's own HttpServer.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -93,23 +95,18 @@ namespace Microsoft.Owin.Hosting
                     using (HttpResponseMessage response = await invoker.SendAsync(request, CancellationToken.None))
                     {
                         context.Response.StatusCode = (int)response.StatusCode;
-                        foreach (var header in response.Headers)
-                        {
-                            if (header.Key != "Transfer-Encoding")
-                            {
-                                context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
-                            }
-                        }
                         byte[] content = new byte[0];
+                        IEnumerable<KeyValuePair<string, IEnumerable<string>>> headers = response.Headers;
                         if (response.Content != null)
                         {
                             content = await response.Content.ReadAsByteArrayAsync();
-                            foreach (var header in response.Content.Headers)
+                            headers = headers.Concat(response.Content.Headers);
+                        }
+                        foreach (var header in headers)
+                        {
+                            if (header.Key != "Transfer-Encoding" && header.Key != "Content-Length")
                             {
-                                if (header.Key != "Content-Length")
-                                {
-                                    context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
-                                }
+                                context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
                             }
                         }
                         context.Response.ContentLength64 = content.Length;
