@@ -523,7 +523,7 @@ namespace SyvoRio.API
         {
             if (KeyMatches(param1))
             {
-                if ((data.User != "") && (data.Pass != "") && (data.Domain != ""))
+                if ((data != null) && !string.IsNullOrEmpty(data.User) && !string.IsNullOrEmpty(data.Pass) && !string.IsNullOrEmpty(data.Domain))
                 {
                     Boolean bx1 = false;
 

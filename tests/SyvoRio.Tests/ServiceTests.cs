@@ -107,6 +107,7 @@ namespace SyvoRio.Tests
                 Assert.Equal("False", service.Control("ayşegül", "yanlis", "example.local"));
                 Assert.Equal("False", service.Control("ayşegül", "Şifre.2", "baska.local"));
                 Assert.Equal("Hatali Parametre", service.Control("ayşegül", "", "example.local"));
+                Assert.Equal("Hatali Parametre", service.Control("ayşegül", null, "example.local"));
             }
         }
 
