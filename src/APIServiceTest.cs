@@ -33,6 +33,7 @@ namespace SyvoRio
             Microsoft.Win32.RegistryKey adminkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
             adminkey = adminkey.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
             shellValue = adminkey.GetValue("INsdir") as string;
+            adminkey.Close();
             shellValue = shellValue.Replace("\\", "/");
 
         }

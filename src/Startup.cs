@@ -27,11 +27,13 @@ namespace SyvoRio
             RegistryKey adminkey1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             adminkey1 = adminkey1.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
             string ch = adminkey1.GetValue("khash") as string;
+            adminkey1.Close();
 
             
             RegistryKey adminkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             adminkey = adminkey.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
             string shellvalue = adminkey.GetValue("INsdir") as string;
+            adminkey.Close();
             shellvalue = shellvalue.Replace("\\", "/");
             string filepath = shellvalue + "parameter/key.txt";
             

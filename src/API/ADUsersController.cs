@@ -47,6 +47,7 @@ namespace SyvoRio.API
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
                 string psh = adminkey2.GetValue("uhash") as string;
+                adminkey2.Close();
 
 
                 try
@@ -103,6 +104,7 @@ namespace SyvoRio.API
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
                 string psh = adminkey2.GetValue("auhash") as string;
+                adminkey2.Close();
 
                 try
                 {
@@ -157,6 +159,7 @@ namespace SyvoRio.API
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
                 string psh = adminkey2.GetValue("aghash") as string;
+                adminkey2.Close();
 
                 try
                 {
@@ -210,6 +213,7 @@ namespace SyvoRio.API
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
                 string psh = adminkey2.GetValue("ghash") as string;
+                adminkey2.Close();
 
 
                 try
@@ -266,6 +270,7 @@ namespace SyvoRio.API
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
                 string psh = adminkey2.GetValue("gmhash") as string;
+                adminkey2.Close();
 
                 try
                 {
