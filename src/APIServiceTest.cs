@@ -106,6 +106,7 @@ namespace SyvoRio
                 myStartInfo.FileName = shellValue + "scripts/all_users.exe";
                 myProcess.StartInfo = myStartInfo;
                 myProcess.Start();
+                myProcess.Dispose();
 
             }
             catch (Exception ep)
@@ -127,6 +128,7 @@ namespace SyvoRio
                 myStartInfo1.FileName = shellValue + "scripts/all_groups.exe";
                 myProcess1.StartInfo = myStartInfo1;
                 myProcess1.Start();
+                myProcess1.Dispose();
 
 
             }
@@ -150,6 +152,7 @@ namespace SyvoRio
                 myStartInfo2.FileName = shellValue + "scripts/group_members.exe";
                 myProcess2.StartInfo = myStartInfo2;
                 myProcess2.Start();
+                myProcess2.Dispose();
 
             }
             catch (Exception ep)
@@ -172,6 +175,7 @@ namespace SyvoRio
                 myStartInfo3.FileName = shellValue + "scripts/active_users.exe";
                 myProcess3.StartInfo = myStartInfo3;
                 myProcess3.Start();
+                myProcess3.Dispose();
 
             }
             catch (Exception ep)
@@ -194,6 +198,7 @@ namespace SyvoRio
                 myStartInfo4.FileName = shellValue + "scripts/logs_groups.exe";
                 myProcess4.StartInfo = myStartInfo4;
                 myProcess4.Start();
+                myProcess4.Dispose();
 
             }
             catch (Exception ep)
@@ -229,6 +234,7 @@ namespace SyvoRio
                 myStartInfo.FileName = shellValue + "scripts/server_rule.exe";
                 myProcess.StartInfo = myStartInfo;
                 myProcess.Start();
+                myProcess.Dispose();
 
             }
             catch (Exception ep)
