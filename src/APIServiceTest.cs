@@ -259,6 +259,7 @@ namespace SyvoRio
                 StreamWriter sw = File.AppendText(shellValue + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error " + baseAddress + " " + ep);
                 sw.Close();
+                throw;
             }
 
             StreamWriter sw1 = File.AppendText(shellValue + "Log.txt");
