@@ -15,7 +15,7 @@ namespace SyvoRio
     public class APIServiceTest : ServiceBase
     {
         private System.Timers.Timer Timer1 = null;
-        public static string shellValue;
+        public static string installDirectory;
         public static string port;
         public static string ip;
         public string baseAddress = "http://localhost:9000/";
@@ -28,20 +28,20 @@ namespace SyvoRio
         }
 
 
-        public void RegisterS()
+        public void ReadInstallDirectory()
         {
             Microsoft.Win32.RegistryKey adminkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
             adminkey = adminkey.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-            shellValue = adminkey.GetValue("INsdir") as string;
+            installDirectory = adminkey.GetValue("INsdir") as string;
             adminkey.Close();
-            shellValue = shellValue.Replace("\\", "/");
+            installDirectory = installDirectory.Replace("\\", "/");
 
         }
 
-        public void Scp1() {
+        public void ReadAddress() {
             try
             {
-                string filepath = shellValue + "parameter/ip.txt";
+                string filepath = installDirectory + "parameter/ip.txt";
                 FileStream fs1 = new FileStream(filepath, FileMode.Open);
                 StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
                 ip = sr1.ReadToEnd();
@@ -58,14 +58,14 @@ namespace SyvoRio
             catch (Exception ep)
             {
                
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error IP Address =" + ep.ToString());
                 sw.Close();
             }
 
             try
             {
-                string filepath = shellValue + "parameter/port.txt";
+                string filepath = installDirectory + "parameter/port.txt";
                 FileStream fs1 = new FileStream(filepath, FileMode.Open);
                 StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
                 port = sr1.ReadToEnd();
@@ -86,7 +86,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
               
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Port =" + ep.ToString());
                 sw.Close();
             }
@@ -103,7 +103,7 @@ namespace SyvoRio
                 myProcess.StartInfo.CreateNoWindow = true;
                 myProcess.StartInfo.UseShellExecute = true;
                 
-                myStartInfo.FileName = shellValue + "scripts/all_users.exe";
+                myStartInfo.FileName = installDirectory + "scripts/all_users.exe";
                 myProcess.StartInfo = myStartInfo;
                 myProcess.Start();
                 myProcess.Dispose();
@@ -112,7 +112,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
                 
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Get All Users =" + ep.ToString());
                 sw.Close();
             }
@@ -125,7 +125,7 @@ namespace SyvoRio
                 myProcess1.StartInfo.CreateNoWindow = true;
                 myProcess1.StartInfo.UseShellExecute = true;
 
-                myStartInfo1.FileName = shellValue + "scripts/all_groups.exe";
+                myStartInfo1.FileName = installDirectory + "scripts/all_groups.exe";
                 myProcess1.StartInfo = myStartInfo1;
                 myProcess1.Start();
                 myProcess1.Dispose();
@@ -135,7 +135,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
                
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Get All Groups =" + ep.ToString());
                 sw.Close();
             }
@@ -149,7 +149,7 @@ namespace SyvoRio
                 myProcess2.StartInfo.CreateNoWindow = true;
                 myProcess2.StartInfo.UseShellExecute = true;
 
-                myStartInfo2.FileName = shellValue + "scripts/group_members.exe";
+                myStartInfo2.FileName = installDirectory + "scripts/group_members.exe";
                 myProcess2.StartInfo = myStartInfo2;
                 myProcess2.Start();
                 myProcess2.Dispose();
@@ -158,7 +158,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
                
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Get Group Members =" + ep.ToString());
                 sw.Close();
             }
@@ -172,7 +172,7 @@ namespace SyvoRio
                 myProcess3.StartInfo.CreateNoWindow = true;
                 myProcess3.StartInfo.UseShellExecute = true;
                 
-                myStartInfo3.FileName = shellValue + "scripts/active_users.exe";
+                myStartInfo3.FileName = installDirectory + "scripts/active_users.exe";
                 myProcess3.StartInfo = myStartInfo3;
                 myProcess3.Start();
                 myProcess3.Dispose();
@@ -181,7 +181,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
                
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Active Users =" + ep.ToString());
                 sw.Close();
             }
@@ -195,7 +195,7 @@ namespace SyvoRio
                 myProcess4.StartInfo.CreateNoWindow = true;
                 myProcess4.StartInfo.UseShellExecute = true;
                 
-                myStartInfo4.FileName = shellValue + "scripts/logs_groups.exe";
+                myStartInfo4.FileName = installDirectory + "scripts/logs_groups.exe";
                 myProcess4.StartInfo = myStartInfo4;
                 myProcess4.Start();
                 myProcess4.Dispose();
@@ -204,7 +204,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
                 
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Group Logs=" + ep.ToString());
                 sw.Close();
             }
@@ -213,8 +213,8 @@ namespace SyvoRio
         protected override void OnStart(string[] args)
         {
             
-            RegisterS();
-            Scp1();
+            ReadInstallDirectory();
+            ReadAddress();
 
             ScriptAllRun();
             string outputDirectory = Path.Combine(Path.GetTempPath(), "ObvelorSSO");
@@ -231,7 +231,7 @@ namespace SyvoRio
                 myProcess.StartInfo.CreateNoWindow = true;
                 myProcess.StartInfo.UseShellExecute = true;
 
-                myStartInfo.FileName = shellValue + "scripts/server_rule.exe";
+                myStartInfo.FileName = installDirectory + "scripts/server_rule.exe";
                 myProcess.StartInfo = myStartInfo;
                 myProcess.Start();
                 myProcess.Dispose();
@@ -239,7 +239,7 @@ namespace SyvoRio
             }
             catch (Exception ep)
             {
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error Failed to add Firewall Rule =" + ep.ToString());
                 sw.Close();
             }
@@ -256,13 +256,13 @@ namespace SyvoRio
             }
             catch (Exception ep)
             {
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error " + baseAddress + " " + ep);
                 sw.Close();
                 throw;
             }
 
-            StreamWriter sw1 = File.AppendText(shellValue + "Log.txt");
+            StreamWriter sw1 = File.AppendText(installDirectory + "Log.txt");
             sw1.WriteLine(DateTime.Now.ToString() + " Service Started successfully");
             sw1.Close();
 
@@ -278,7 +278,7 @@ namespace SyvoRio
             base.OnStop();
             Timer1.Enabled = false;
 
-            StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+            StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
             sw.WriteLine(DateTime.Now.ToString() + " Service Stopped successfully");
             sw.Close();
 
@@ -295,7 +295,7 @@ namespace SyvoRio
             catch (Exception ep)
             {
                
-                StreamWriter sw = File.AppendText(shellValue + "Log.txt");
+                StreamWriter sw = File.AppendText(installDirectory + "Log.txt");
                 sw.WriteLine(DateTime.Now.ToString() + " Error =" + ep.ToString());
                 sw.Close();
             }

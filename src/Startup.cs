@@ -32,10 +32,10 @@ namespace SyvoRio
             
             RegistryKey adminkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             adminkey = adminkey.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-            string shellvalue = adminkey.GetValue("INsdir") as string;
+            string installDirectory = adminkey.GetValue("INsdir") as string;
             adminkey.Close();
-            shellvalue = shellvalue.Replace("\\", "/");
-            string filepath = shellvalue + "parameter/key.txt";
+            installDirectory = installDirectory.Replace("\\", "/");
+            string filepath = installDirectory + "parameter/key.txt";
             
                 
             using (var sha256 = SHA256.Create())
