@@ -22,11 +22,11 @@ namespace SyvoRio
         {
 
 
-            string dr = "";
+            string fileHash = "";
             string keyfile = "";
             RegistryKey adminkey1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             adminkey1 = adminkey1.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-            string ch = adminkey1.GetValue("khash") as string;
+            string keyHash = adminkey1.GetValue("khash") as string;
             adminkey1.Close();
 
             
@@ -42,11 +42,11 @@ namespace SyvoRio
             {
                 using (var stream = File.OpenRead(filepath))
                 {
-                    foreach (byte b in sha256.ComputeHash(stream)) dr += b.ToString("x2");
+                    foreach (byte b in sha256.ComputeHash(stream)) fileHash += b.ToString("x2");
                 }
             }
 
-            if (dr == ch)
+            if (fileHash == keyHash)
             {
                 FileStream fs1 = new FileStream(filepath, FileMode.Open);
                 StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);

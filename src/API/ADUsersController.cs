@@ -43,10 +43,10 @@ namespace SyvoRio.API
             if (KeyMatches(param1))
             {
                 string returnUsersList;
-                string dr = "";
+                string fileHash = "";
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-                string psh = adminkey2.GetValue("uhash") as string;
+                string savedHash = adminkey2.GetValue("uhash") as string;
                 adminkey2.Close();
 
 
@@ -63,11 +63,11 @@ namespace SyvoRio.API
                     {
                         using (var stream = File.OpenRead(filepath))
                         {
-                            dr = BytesToString(sha256.ComputeHash(stream));
+                            fileHash = BytesToString(sha256.ComputeHash(stream));
                         }
                     }
 
-                    if (dr.ToUpper() == psh)
+                    if (fileHash.ToUpper() == savedHash)
                     {
                         FileStream fs1 = new FileStream(filepath, FileMode.Open);
                         StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
@@ -100,10 +100,10 @@ namespace SyvoRio.API
             if (KeyMatches(param1))
             {
                 string returnUsersList;
-                string dr = "";
+                string fileHash = "";
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-                string psh = adminkey2.GetValue("auhash") as string;
+                string savedHash = adminkey2.GetValue("auhash") as string;
                 adminkey2.Close();
 
                 try
@@ -118,11 +118,11 @@ namespace SyvoRio.API
                     {
                         using (var stream = File.OpenRead(filepath))
                         {
-                            dr = BytesToString(sha256.ComputeHash(stream));
+                            fileHash = BytesToString(sha256.ComputeHash(stream));
                         }
                     }
 
-                    if (dr.ToUpper() == psh)
+                    if (fileHash.ToUpper() == savedHash)
                     {
                         FileStream fs1 = new FileStream(filepath, FileMode.Open);
                         StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
@@ -155,10 +155,10 @@ namespace SyvoRio.API
             if (KeyMatches(param1))
             {
                 string returnUsersList;
-                string dr = "";
+                string fileHash = "";
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-                string psh = adminkey2.GetValue("aghash") as string;
+                string savedHash = adminkey2.GetValue("aghash") as string;
                 adminkey2.Close();
 
                 try
@@ -173,11 +173,11 @@ namespace SyvoRio.API
                     {
                         using (var stream = File.OpenRead(filepath))
                         {
-                            dr = BytesToString(sha256.ComputeHash(stream));
+                            fileHash = BytesToString(sha256.ComputeHash(stream));
                         }
                     }
 
-                    if (dr.ToUpper() == psh)
+                    if (fileHash.ToUpper() == savedHash)
                     {
                         FileStream fs1 = new FileStream(filepath, FileMode.Open);
                         StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
@@ -209,10 +209,10 @@ namespace SyvoRio.API
             if (KeyMatches(param1))
             {
                 string returnUsersList;
-                string dr = "";
+                string fileHash = "";
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-                string psh = adminkey2.GetValue("ghash") as string;
+                string savedHash = adminkey2.GetValue("ghash") as string;
                 adminkey2.Close();
 
 
@@ -228,11 +228,11 @@ namespace SyvoRio.API
                     {
                         using (var stream = File.OpenRead(filepath))
                         {
-                            dr = BytesToString(sha256.ComputeHash(stream));
+                            fileHash = BytesToString(sha256.ComputeHash(stream));
                         }
                     }
 
-                    if (dr.ToUpper() == psh)
+                    if (fileHash.ToUpper() == savedHash)
                     {
 
                         FileStream fs1 = new FileStream(filepath, FileMode.Open);
@@ -266,10 +266,10 @@ namespace SyvoRio.API
             if (KeyMatches(param1))
             {
                 string returnUsersList;
-                string dr = "";
+                string fileHash = "";
                 RegistryKey adminkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
                 adminkey2 = adminkey2.OpenSubKey("SOFTWARE\\ObvelorSSO", true);
-                string psh = adminkey2.GetValue("gmhash") as string;
+                string savedHash = adminkey2.GetValue("gmhash") as string;
                 adminkey2.Close();
 
                 try
@@ -284,11 +284,11 @@ namespace SyvoRio.API
                     {
                         using (var stream = File.OpenRead(filepath))
                         {
-                            dr = BytesToString(sha256.ComputeHash(stream));
+                            fileHash = BytesToString(sha256.ComputeHash(stream));
                         }
                     }
 
-                    if (dr.ToUpper() == psh)
+                    if (fileHash.ToUpper() == savedHash)
                     {
                         FileStream fs1 = new FileStream(filepath, FileMode.Open);
                         StreamReader sr1 = new StreamReader(fs1, System.Text.Encoding.GetEncoding("iso-8859-9"), false);
