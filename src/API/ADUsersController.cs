@@ -524,19 +524,19 @@ namespace SyvoRio.API
 
         [HttpPost]
         [Route("control")]
-        public HttpResponseMessage GetControl(string param1, [FromBody]SteamData data)
+        public HttpResponseMessage GetControl(string param1, [FromBody]Credentials data)
         {
             if (KeyMatches(param1))
             {
                 if ((data != null) && !string.IsNullOrEmpty(data.User) && !string.IsNullOrEmpty(data.Pass) && !string.IsNullOrEmpty(data.Domain))
                 {
-                    Boolean bx1 = false;
+                    Boolean valid = false;
 
                     try
                     {
                         using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, data.Domain))
                         {
-                            bx1 = principalContext.ValidateCredentials(data.User, data.Pass);
+                            valid = principalContext.ValidateCredentials(data.User, data.Pass);
                         }
                     }
                     catch
@@ -545,42 +545,30 @@ namespace SyvoRio.API
                     }
 
 
-                    string request_data = Request.Content.ReadAsStringAsync().Result;
-                    string bxcheck = bx1.ToString() ?? "";
-
-
                     return new HttpResponseMessage(HttpStatusCode.OK)
                     {
-                        Content = new StringContent(bxcheck)
+                        Content = new StringContent(valid.ToString())
                     };
                 }
                 else
                 {
-                    string request_data = Request.Content.ReadAsStringAsync().Result;
-                    string bxcheck = "Hatali Parametre";
-
-
                     return new HttpResponseMessage(HttpStatusCode.OK)
                     {
-                        Content = new StringContent(bxcheck)
+                        Content = new StringContent("Hatali Parametre")
                     };
                 }
             }
             else
             {
-                string request_data = Request.Content.ReadAsStringAsync().Result;
-                string bxcheck = "Hatali Parametre";
-
-
                 return new HttpResponseMessage(HttpStatusCode.OK)
                 {
-                    Content = new StringContent(bxcheck)
+                    Content = new StringContent("Hatali Parametre")
                 };
             }
 
         }
 
-        public class SteamData
+        public class Credentials
         {
             public string User { get; set; }
             public string Pass { get; set; }
