@@ -64,11 +64,11 @@ namespace SyvoRio
 
             httpConfiguration.Routes.MapHttpRoute(
                 name: "DefaultApi",
-                routeTemplate: "api/{param1}/{controller}",
+                routeTemplate: "api/{apiKey}/{controller}",
                 defaults: new
                 {
                     keyfile,
-                    param1 = RouteParameter.Optional
+                    apiKey = RouteParameter.Optional
                 }
                 );
 

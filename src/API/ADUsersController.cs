@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 
 namespace SyvoRio.API
 {
-    [RoutePrefix("api/{param1}")]
+    [RoutePrefix("api/{apiKey}")]
     public class ADUsersController : ApiController
     {
 
@@ -20,14 +20,14 @@ namespace SyvoRio.API
             return result;
         }
 
-        private static bool KeyMatches(string param1)
+        private static bool KeyMatches(string apiKey)
         {
             string key = Properties.Settings.Default.directoryKey;
-            if (string.IsNullOrEmpty(key) || param1 == null)
+            if (string.IsNullOrEmpty(key) || apiKey == null)
             {
                 return false;
             }
-            byte[] given = System.Text.Encoding.UTF8.GetBytes(param1);
+            byte[] given = System.Text.Encoding.UTF8.GetBytes(apiKey);
             byte[] expected = System.Text.Encoding.UTF8.GetBytes(key);
             int diff = given.Length ^ expected.Length;
             for (int i = 0; i < given.Length; i++)
@@ -38,9 +38,9 @@ namespace SyvoRio.API
         }
 
         [Route("activeusers")]
-        public string GetActiveUsers(string param1)
+        public string GetActiveUsers(string apiKey)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
                 string returnUsersList;
                 string fileHash = "";
@@ -95,9 +95,9 @@ namespace SyvoRio.API
 
 
         [Route("allusers")]
-        public string GetAllUsers(string param1)
+        public string GetAllUsers(string apiKey)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
                 string returnUsersList;
                 string fileHash = "";
@@ -150,9 +150,9 @@ namespace SyvoRio.API
 
 
         [Route("allgroups")]
-        public string GetAllGroups(string param1)
+        public string GetAllGroups(string apiKey)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
                 string returnUsersList;
                 string fileHash = "";
@@ -204,9 +204,9 @@ namespace SyvoRio.API
 
 
         [Route("groups")]
-        public string GetGroups(string param1)
+        public string GetGroups(string apiKey)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
                 string returnUsersList;
                 string fileHash = "";
@@ -261,9 +261,9 @@ namespace SyvoRio.API
 
 
         [Route("groupmembers")]
-        public string GetGroupMembers(string param1)
+        public string GetGroupMembers(string apiKey)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
                 string returnUsersList;
                 string fileHash = "";
@@ -315,15 +315,15 @@ namespace SyvoRio.API
         }
 
 
-        [Route("update/{param2}")]
-        public string GetUpdate(string param1, string param2)
+        [Route("update/{list}")]
+        public string GetUpdate(string apiKey, string list)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
 
                 string returnUsersList;
 
-                if (param2 == "allusers")
+                if (list == "allusers")
                 {
                     try
                     {
@@ -360,7 +360,7 @@ namespace SyvoRio.API
                         return "hata";
                     }
                 }
-                else if (param2 == "allgroups")
+                else if (list == "allgroups")
                 {
                     try
                     {
@@ -397,7 +397,7 @@ namespace SyvoRio.API
                         return "hata";
                     }
                 }
-                else if (param2 == "groupmembers")
+                else if (list == "groupmembers")
                 {
                     try
                     {
@@ -434,7 +434,7 @@ namespace SyvoRio.API
                         return "hata";
                     }
                 }
-                else if (param2 == "activeusers")
+                else if (list == "activeusers")
                 {
                     try
                     {
@@ -471,7 +471,7 @@ namespace SyvoRio.API
                         return "hata";
                     }
                 }
-                else if (param2 == "groups")
+                else if (list == "groups")
                 {
                     try
                     {
@@ -524,9 +524,9 @@ namespace SyvoRio.API
 
         [HttpPost]
         [Route("control")]
-        public HttpResponseMessage GetControl(string param1, [FromBody]Credentials data)
+        public HttpResponseMessage GetControl(string apiKey, [FromBody]Credentials data)
         {
-            if (KeyMatches(param1))
+            if (KeyMatches(apiKey))
             {
                 if ((data != null) && !string.IsNullOrEmpty(data.User) && !string.IsNullOrEmpty(data.Pass) && !string.IsNullOrEmpty(data.Domain))
                 {
